@@ -80,12 +80,18 @@ namespace authxws
                               WindowsImpersonationContext imp = id.Impersonate();
 
                               // get the user name we're recognized by SQL server as:
-                              String sname = ConnectToSql(sqlServer);
-
-                              // Return to the process identity once the SQL call is done, so the
-                              // rest of the request does not run as the caller.
-                              if (imp != null)
-                                    imp.Undo();
+                              String sname;
+                              try
+                              {
+                                    sname = ConnectToSql(sqlServer);
+                              }
+                              finally
+                              {
+                                    // Return to the process identity once the SQL call is done, so the
+                                    // rest of the request does not run as the caller.
+                                    if (imp != null)
+                                          imp.Undo();
+                              }
 
                               if (sname != null)
                                     result += "; Sql server user context: " + sname + "\n";
