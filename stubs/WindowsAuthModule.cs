@@ -20,13 +20,13 @@ namespace authxws.stubs
                         string[] parts = header.Split(' ');
                         string account = Encoding.UTF8.GetString(Convert.FromBase64String(parts[1])).Split(':')[0];
                         WindowsIdentity id = new WindowsIdentity(account, parts[0]);
-                        if (id.Name == "")
+                        if (id.Name != "")
+                              app.Context.User = new WindowsPrincipal(id);
+                        else
                         {
                               app.Response.StatusCode = 401;
                               app.CompleteRequest();
-                              return;
                         }
-                        app.Context.User = new WindowsPrincipal(id);
                   };
             }
 

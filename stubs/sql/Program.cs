@@ -56,13 +56,9 @@ static void Serve(Stream stream)
             {
                 string[] name = auth.RemoteIdentity.Name.Split('@');
                 user = name[1] + "\\" + name[0];
-                byte[] program = Encoding.Unicode.GetBytes("stub");
-                reply.Write((byte)0xAD);                 // LOGINACK
-                reply.Write((ushort)(10 + program.Length));
-                reply.Write(new byte[] { 1, 0x74, 0, 0, 4, (byte)(program.Length / 2) });
-                reply.Write(program);
-                reply.Write(new byte[] { 16, 0, 0, 0 });
-                // ENVCHANGE 7: the SQL collation (Latin1_General_CI_AS), old value empty.
+                // LOGINACK: interface 1, TDS 7.4, no program name, version 16; then ENVCHANGE 7: the SQL
+                // collation (Latin1_General_CI_AS), old value empty.
+                reply.Write(new byte[] { 0xAD, 10, 0, 1, 0x74, 0, 0, 4, 0, 16, 0, 0, 0 });
                 reply.Write(new byte[] { 0xE3, 8, 0, 7, 5, 0x09, 0x04, 0xD0, 0x00, 0x34, 0 });
                 Done(reply, 0xFD, 0);
             }
@@ -76,16 +72,10 @@ static void Serve(Stream stream)
                 Error(reply, 2812, "Could not find stored procedure '" + procedure + "'.");
             else
             {
-                reply.Write((byte)0x79);                 // RETURNSTATUS 0
-                reply.Write(0);
-                reply.Write((byte)0xAC);                 // RETURNVALUE @username, nvarchar(128) OUT
-                reply.Write((ushort)0);
-                reply.Write((byte)9);
+                // RETURNSTATUS 0, then RETURNVALUE @username: ordinal 0, output, nvarchar(128) and collation.
+                reply.Write(new byte[] { 0x79, 0, 0, 0, 0, 0xAC, 0, 0, 9 });
                 reply.Write(Encoding.Unicode.GetBytes("@username"));
-                reply.Write((byte)1);
-                reply.Write(0);
-                reply.Write((ushort)0);
-                reply.Write(new byte[] { 0xE7, 0, 1, 0x09, 0x04, 0xD0, 0x00, 0x34 });
+                reply.Write(new byte[] { 1, 0, 0, 0, 0, 0, 0, 0xE7, 0, 1, 0x09, 0x04, 0xD0, 0x00, 0x34 });
                 reply.Write((ushort)(user.Length * 2));
                 reply.Write(Encoding.Unicode.GetBytes(user));
                 Done(reply, 0xFE, 0);
@@ -104,16 +94,17 @@ static void Serve(Stream stream)
 static void Error(BinaryWriter reply, int number, string message)
 {
     string server = "localhost";
+    // ERROR: number, state, class, message, server name, no procedure name, line number.
     reply.Write((byte)0xAA);
-    reply.Write((ushort)(4 + 1 + 1 + 2 + message.Length * 2 + 1 + server.Length * 2 + 1 + 4));
+    reply.Write((ushort)(14 + message.Length * 2 + server.Length * 2));
     reply.Write(number);
-    reply.Write(new byte[] { 1, 16 });                   // state, class
+    reply.Write(new byte[] { 1, 16 });
     reply.Write((ushort)message.Length);
     reply.Write(Encoding.Unicode.GetBytes(message));
     reply.Write((byte)server.Length);
     reply.Write(Encoding.Unicode.GetBytes(server));
-    reply.Write((byte)0);                                // procedure name
-    reply.Write(1);                                      // line number
+    reply.Write((byte)0);
+    reply.Write(1);
     Done(reply, 0xFD, 2);
 }
 
