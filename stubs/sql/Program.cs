@@ -41,7 +41,7 @@ static void Serve(Stream stream)
         } while ((status & 1) == 0);
         byte[] data = body.ToArray();
 
-        var reply = new BinaryWriter(new MemoryStream(), Encoding.Unicode);
+        var reply = new BinaryWriter(new MemoryStream());
         if (type == 0x12)
             // PRELOGIN: VERSION at 11 (6 bytes), ENCRYPTION at 17 (1 byte): 2, not supported.
             reply.Write(new byte[] { 0, 0, 11, 0, 6, 1, 0, 17, 0, 1, 0xFF, 16, 0, 0, 0, 0, 0, 2 });
